@@ -161,7 +161,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                 if (this._datadir is null) {
 
                     System.Configuration.Configuration config = DataDirConfiguration;
-                    if (!config.HasFile) {
+                    if (!File.Exists(config.FilePath)) {
                         if (!UpdateDataDirConfiguration()) {
                             return null;
                         }
@@ -182,7 +182,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
 
         /// <summary>
         /// Opens a fresh view of the data-folder config file in the application base directory on
-        /// each call; the file need not exist, and HasFile reports whether it does.
+        /// each call; the file need not exist, and File.Exists(FilePath) tells whether it does.
         /// </summary>
         private Configuration DataDirConfiguration {
             get {
@@ -235,7 +235,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                 // An existing file is edited in place so its other entries survive. The add
                 // element for the key must already exist, or node is null and the outer catch
                 // returns false.
-                if (config.HasFile) {
+                if (File.Exists(config.FilePath)) {
                     doc.Load(exeConfigFilename);
                     XmlNode node = doc.SelectSingleNode($"/configuration/appSettings/add[@key='{AppSettings.Default.DataDirConfigKey}']");
                     node.Attributes["value"].Value = data_dir;
@@ -255,7 +255,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                 }
                 // TemporaryDir goes through DataDir, which with no config file would call back
                 // into this method, so the missing-file case uses DefaultDataDir\temp instead.
-                var configPath = config.HasFile ? AppSettings.Default.TemporaryDir : Path.Combine(AppSettings.Default.DefaultDataDir, "temp");
+                var configPath = File.Exists(config.FilePath) ? AppSettings.Default.TemporaryDir : Path.Combine(AppSettings.Default.DefaultDataDir, "temp");
                 // The temp file keeps the target's file name, so the copy only has to change
                 // folders.
                 var exeConfigFileTempPath = Path.Combine(configPath, Path.GetFileName(exeConfigFilename));
@@ -317,7 +317,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                 var exeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppSettings.Default.LocaleConfigFile);
                 var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = exeConfigFilename };
                 var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
-                return config.HasFile ? config.AppSettings.Settings[AppSettings.Default.LocaleConfigKey].Value : null;
+                return File.Exists(config.FilePath) ? config.AppSettings.Settings[AppSettings.Default.LocaleConfigKey].Value : null;
             }
         }
 
@@ -358,7 +358,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                 var exeConfigFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppSettings.Default.PatientInfoFolderRegistConfigFile);
                 var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = exeConfigFilename };
                 var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
-                if (!config.HasFile) return null;
+                if (!File.Exists(config.FilePath)) return null;
 
                 var retValue = new PatientInfoFolderRegistConfigClass();
                 var kvs = config.AppSettings.Settings;
