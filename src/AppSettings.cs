@@ -65,7 +65,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
 
         public string ThumbnailImageFileDir {
             get {
-                return Path.Combine(AppSettings.Default.DataDir, "multiviewimage");
+                return Path.Combine(AppSettings.Default.DataDir, "thumbnail");
             }
         }
 

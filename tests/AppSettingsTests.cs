@@ -56,7 +56,7 @@ namespace DzImageViewer.Tests {
             Assert.Equal("/data/a", Settings.DataDir);
             Assert.Equal("/data/a/image", Settings.ImageFileDir);
             Assert.Equal("/data/a/multiviewimage", Settings.MultiImageFileDir);
-            Assert.Equal("/data/a/multiviewimage", Settings.ThumbnailImageFileDir);
+            Assert.Equal("/data/a/thumbnail", Settings.ThumbnailImageFileDir);
             Assert.Equal("/data/a/temp", Settings.TemporaryDir);
             Assert.Equal("/data/a/db", Settings.DBFileDir);
             Assert.Equal("/data/a/log/operation", Settings.OperationLogDir);
