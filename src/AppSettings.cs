@@ -244,14 +244,14 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                     // With no existing file, a minimal configuration/appSettings/add document
                     // holding just the data-folder key is built.
                     doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", null));
-                    var element1 = doc.CreateElement("configuration");
-                    doc.AppendChild(element1);
-                    var element2 = doc.CreateElement("appSettings");
-                    element1.AppendChild(element2);
-                    var element3 = doc.CreateElement("add");
-                    element3.SetAttribute("key", AppSettings.Default.DataDirConfigKey);
-                    element3.SetAttribute("value", data_dir);
-                    element2.AppendChild(element3);
+                    var configurationElement = doc.CreateElement("configuration");
+                    doc.AppendChild(configurationElement);
+                    var appSettingsElement = doc.CreateElement("appSettings");
+                    configurationElement.AppendChild(appSettingsElement);
+                    var addElement = doc.CreateElement("add");
+                    addElement.SetAttribute("key", AppSettings.Default.DataDirConfigKey);
+                    addElement.SetAttribute("value", data_dir);
+                    appSettingsElement.AppendChild(addElement);
                 }
                 // TemporaryDir goes through DataDir, which with no config file would call back
                 // into this method, so the missing-file case uses DefaultDataDir\temp instead.
