@@ -255,11 +255,11 @@ namespace DORDARIO.DzIMAGE.DzImageViewer {
                 }
                 // TemporaryDir goes through DataDir, which with no config file would call back
                 // into this method, so the missing-file case uses DefaultDataDir\temp instead.
-                var configPath = File.Exists(config.FilePath) ? AppSettings.Default.TemporaryDir : Path.Combine(AppSettings.Default.DefaultDataDir, "temp");
+                var tempDir = File.Exists(config.FilePath) ? AppSettings.Default.TemporaryDir : Path.Combine(AppSettings.Default.DefaultDataDir, "temp");
                 // The temp file keeps the target's file name, so the copy only has to change
                 // folders.
-                var exeConfigFileTempPath = Path.Combine(configPath, Path.GetFileName(exeConfigFilename));
-                if (!Directory.Exists(configPath)) Directory.CreateDirectory(configPath);
+                var exeConfigFileTempPath = Path.Combine(tempDir, Path.GetFileName(exeConfigFilename));
+                if (!Directory.Exists(tempDir)) Directory.CreateDirectory(tempDir);
                 doc.Save(exeConfigFileTempPath);
 
                 // ファイルのコピーを別プロセスで実行
